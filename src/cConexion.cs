@@ -24,8 +24,8 @@ namespace DORRETIX
         private const short MAX_BUFFER = 1000;
         private const int MS_REINTENTO = 1000;    // 1 x segundo 
 
-        private const string CLOSED = "Abierto";
-        public const string OPENED = "Cerrado";
+        private const string CLOSED = "Cerrado";
+        public const string OPENED = "Abierto";
         public const string BLOQUEADO = "Bloqueado";
         private const string DESCONECTADO = "Desconectado";
         private const string DESCONECTANDO = "Desconectando...";
@@ -104,6 +104,7 @@ namespace DORRETIX
             this.VsPort.OnHandflow += new AxVSPortLib._IVSPortAxEvents_OnHandflowEventHandler(this.VsPort_OnHandflow);
             this.VsPort.OnLineControl += new AxVSPortLib._IVSPortAxEvents_OnLineControlEventHandler(this.VsPort_OnLineControl);
             this.VsPort.OnRING += new System.EventHandler(this.VsPort_OnRING);
+            this.VsPort.OnTimeouts += new AxVSPortLib._IVSPortAxEvents_OnTimeoutsEventHandler(this.VsPort_OnTimeouts);
 
             this.Controls.Add(this.VsPort);
 
@@ -495,7 +496,7 @@ namespace DORRETIX
             Texto.AppendFormat("Time out:  RIT:0x{0:X}, RTTM:0x{1:X}, RTTC:0x{2:X}, WTTM:0x{3:X}, WTTC:0x{4:X}",
                                           e.readIntervalTimeout,
                                           e.readTotalTimeoutMultiplier,
-                                          e.readTotalTimeoutMultiplier,
+                                          e.readTotalTimeoutConstant,
                                           e.writeTotalTimeoutMultiplier,
                                           e.writeTotalTimeoutConstant);
 
@@ -638,8 +639,6 @@ namespace DORRETIX
 
                 if (socketCnt.Connected == true)
                 {
-                    s_estado = CONECTADO;
-                    CambiarControlFlujo();
                     string str = "Connection sucessful!!!";
                     OnEventLogged(str);
 
@@ -657,6 +656,9 @@ namespace DORRETIX
                         socketCnt.BeginSend(msg, 0, length, 0, this.callback_SndTCP, this.s);
                     }
                     catch (Exception ex) { string m = ex.Message; }
+                    // conectado recien despues del login: Run no debe enviar datos antes
+                    s_estado = CONECTADO;
+                    CambiarControlFlujo();
 
 
                     // Esperar datos de entrada

@@ -10,8 +10,27 @@ namespace DORRETIX
     {
         private string mensaje;
         private ushort comPort;
-        private bool b_state;
+        private string[] v_state;
         private bool b_conectado;
+
+        public cConexEventArgs(string mensaje)
+        {
+            this.Mensaje = mensaje;
+        }
+
+        /// <summary>
+        /// Fila de estado del COM: puerto, abierto, enviados, recibidos, DTR, DSR, DCD, RTS, CTS,
+        /// estado y GRD.
+        /// </summary>
+        public cConexEventArgs(string[] state)
+        {
+            this.State = state;
+        }
+
+        public cConexEventArgs(bool conectado)
+        {
+            this.Conectado = conectado;
+        }
 
         public string Mensaje
         {
@@ -19,10 +38,10 @@ namespace DORRETIX
             set { this.mensaje = value; }
         }
 
-        public bool State
+        public string[] State
         {
-            get { return this.b_state; }
-            set { this.b_state = value; }
+            get { return this.v_state; }
+            set { this.v_state = value; }
         }
 
         public ushort COM

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 namespace DORRETIX
@@ -272,11 +273,13 @@ namespace DORRETIX
                 item = new MenuItem("Select GRD...", items);
                 // The unit submenu is inserted at position 0 so it sits above Configuration.
                 cMenu.MenuItems.Add(0, item);
-                cMenu.MenuItems.Add(new MenuItem("Update GRDs' list...", new EventHandler(this.OnActualizarGRDs_Click)));
-                cMenu.MenuItems.Add(new MenuItem("-"));
             }
+            cMenu.MenuItems.Add(new MenuItem("Update GRDs' list...", new EventHandler(this.OnActualizarGRDs_Click)));
+            cMenu.MenuItems.Add(new MenuItem("-"));
             item = new MenuItem("Configuration...", new EventHandler(this.OnConfiguracion_Click));
             item.DefaultItem = true;
+            cMenu.MenuItems.Add(item);
+            item = new MenuItem("Monitor...", new EventHandler(this.OnMonitor_Click));
             cMenu.MenuItems.Add(item);
             item = new MenuItem("State...", new EventHandler(this.OnEstado_Click));
             cMenu.MenuItems.Add(item);
@@ -359,6 +362,18 @@ namespace DORRETIX
                 this.formConfigurar.SetListaComs(comsActivos);
                 this.formConfigurar.SetPropiedadesMW(this.propiedadesMW);
                 this.formConfigurar.Show();
+            }
+        }
+
+        //ITEM MENU - Monitor
+        private void OnMonitor_Click(object sender, EventArgs e)
+        {
+            if (this.formMonitor == null)
+            {
+                this.formMonitor = new FormMonitor();
+                this.formMonitor.OnMonitorClosing += new EventHandler(this.formMonitor_OnClosing);
+                this.formMonitor.OnCOMsAsking += new EventHandler(this.formMonitor_OnCOMsAsking);
+                this.formMonitor.Show();
             }
         }
 
@@ -532,8 +547,11 @@ namespace DORRETIX
         ///<summary>
         ///MANEJO DE CONEXION
         ///</summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void cConexion_OnEventLogging(cConexion sender, cConexEventArgs e)
         {
+            cLogger.Add(sender.Com + ": " + e.Mensaje, 0);
+            cLogger.RevisarLongitud();
             if (this.formMonitor != null)
                 this.formMonitor.AddMensaje(sender.iCom, e.Mensaje);
         }

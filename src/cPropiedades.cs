@@ -161,4 +161,15 @@ namespace DORRETIX
             }
         }
 	}
+
+    /// <summary>
+    /// Valores de cPropiedades.DCD y DSR: la linea encendida, apagada, o segun el estado de la
+    /// conexion con el MW.
+    /// </summary>
+    public class CONTROL_FLUJO
+    {
+        public const short ON = 0;
+        public const short OFF = 1;
+        public const short STATUS = 2;
+    }
 }
