@@ -44,7 +44,7 @@ namespace DORRETIX.Tests
                 coms.SetItemChecked(2, true);
                 coms.SetItemChecked(4, true);
                 Control<Button>(f, "botonAplicar").PerformClick();
-                new TcpClient("127.0.0.1", 40003).Close();
+                Abrir(3).Close();
                 Control<ComboBox>(f, "comboCom").SelectedItem = "COM5";
                 Control<CheckBox>(f, "checkRecuperar").Checked = true;
                 Control<ComboBox>(f, "comboDSR").SelectedIndex = CONTROL_FLUJO.STATUS;
@@ -61,7 +61,7 @@ namespace DORRETIX.Tests
                 Control<CheckedListBox>(f, "listaComs").SetItemChecked(2, false);
                 Control<CheckedListBox>(f, "listaComs").SetItemChecked(4, false);
                 Control<Button>(f, "botonAplicar").PerformClick();
-                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 40003));
+                Assert.Throws<SocketException>(() => Abrir(3));
 
                 p2 = new cPrincipal();
                 cPropiedades com5 = Campo<cPropiedades[]>(p2, "v_propiedades")[4];

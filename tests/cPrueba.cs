@@ -16,7 +16,16 @@ namespace DORRETIX.Tests
     /// </summary>
     public static class cPrueba
     {
-        public const int MW_PUERTO = 41999;
+        public const int MW_PUERTO = 45999;
+        private const int PUERTO_BASE = 45000;
+
+        /// <summary>
+        /// Puertos propios, lejos de los de un redirector o MW que este corriendo en la maquina.
+        /// </summary>
+        static cPrueba()
+        {
+            Environment.SetEnvironmentVariable("VSPORT_PUERTO_BASE", PUERTO_BASE.ToString());
+        }
 
         /// <summary>
         /// Deja Redirector.cfg y MW.cfg con los COMs habilitados y arranca un cPrincipal nuevo.
@@ -100,7 +109,7 @@ namespace DORRETIX.Tests
         /// </summary>
         public static TcpClient Abrir(ushort com)
         {
-            return new TcpClient("127.0.0.1", 40000 + com);
+            return new TcpClient("127.0.0.1", PUERTO_BASE + com);
         }
 
         public static string Recibir(TcpClient programa, int cant)
