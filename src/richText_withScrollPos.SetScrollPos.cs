@@ -6,7 +6,7 @@ namespace DORRETIX
     public partial class richText_withScrollPos
     {
         /// <summary>
-        /// Envia EM_SETSCROLLPOS con el punto; sin user32 (Mono) lleva el texto hasta el caret.
+        /// Envia EM_SETSCROLLPOS con el punto, que va en pixeles.
         /// </summary>
         public void SetScrollPos(POINT p)
         {
@@ -15,10 +15,6 @@ namespace DORRETIX
             {
                 Marshal.StructureToPtr(p, lParam, false);
                 SendMessage(this.Handle, EM_SETSCROLLPOS, 0, lParam);
-            }
-            catch (DllNotFoundException)
-            {
-                base.ScrollToCaret();
             }
             finally
             {
