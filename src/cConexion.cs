@@ -379,6 +379,8 @@ namespace DORRETIX
                         s.Shutdown(SocketShutdown.Both);
                         s.Close();
                     }
+                    else if (s != null)
+                        s.Close(); // conexion o reintento en curso
                                                 
             }
         }
@@ -542,6 +544,8 @@ namespace DORRETIX
             // intenta conectar con el server
             try
             {
+                if (s != null)
+                    s.Close(); // el socket del intento anterior
                 IPAddress address = isFormatoIP(o_propiedades.DirHost);
 
                 if (address == null)
@@ -701,7 +705,8 @@ namespace DORRETIX
                 else
                 {
                     Thread.Sleep(ms);
-                    this.WaitDNS_Resolve();
+                    if (this.VsPort.IsOpened == true) // pudo cerrarse durante la espera
+                        this.WaitDNS_Resolve();
                 }
             }
             else {

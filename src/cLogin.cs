@@ -49,8 +49,9 @@ namespace DORRETIX
             if (System.IO.File.Exists(_confFile))
             {
                 Stream stream = new FileStream(_confFile, FileMode.Open, FileAccess.Read, FileShare.Read);    
-                conf = (cLoginConf)serializer.Deserialize(stream);
-                stream.Close();
+                try { conf = (cLoginConf)serializer.Deserialize(stream); }
+                catch (InvalidOperationException) { conf = new cLoginConf(); }
+                finally { stream.Close(); }
             }
             else
                 conf = new cLoginConf();
@@ -249,8 +250,8 @@ namespace DORRETIX
         {
             XmlSerializer serializer = new XmlSerializer(typeof(cLoginConf));
             System.IO.Stream stream = new FileStream(_confFile, FileMode.Create);
-            serializer.Serialize(stream, conf);
-            stream.Close();
+            try { serializer.Serialize(stream, conf); }
+            finally { stream.Close(); }
 
         }
 

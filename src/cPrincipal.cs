@@ -134,8 +134,7 @@ namespace DORRETIX
                     try
                     {
                         // Reads a fixed 256 records. If the file is short or rejected, the loop
-                        // stops and later slots keep whatever they held before, which is null on
-                        // first load.
+                        // stops and the slots it did not reach get defaults below.
                         for (int i=0;i<256;i++)
                             this.v_propiedades[i] = (cPropiedades)binFormatter.Deserialize(s);
                     }
@@ -152,12 +151,11 @@ namespace DORRETIX
                     }
                 }
             }
-            else
-            {
-                // With no file, each slot gets defaults for its own port, e.g. i = 4 gives "COM5".
-                for (ushort i = 0; i < 256; ++i)
+            // Each slot the file did not fill, or every slot with no file, gets defaults for its
+            // own port, e.g. i = 4 gives "COM5".
+            for (ushort i = 0; i < 256; ++i)
+                if (v_propiedades[i] == null)
                     v_propiedades[i] = new cPropiedades(i);
-            }
         }
 
         public void DeserializeMW()

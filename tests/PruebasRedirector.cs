@@ -29,6 +29,20 @@ namespace DORRETIX.Tests
             {
                 Terminar(p);
             }
+            // Con Redirector.cfg cortado a la mitad arranca igual, con los puertos que alcanzo a leer
+            string cfg = Path.Combine(Application.StartupPath, "Redirector.cfg");
+            byte[] datos = File.ReadAllBytes(cfg);
+            File.WriteAllBytes(cfg, datos.Take(datos.Length / 2).ToArray());
+            p = new cPrincipal();
+            try
+            {
+                using (TcpClient programa = Abrir(5))
+                    Assert.True(programa.Connected);
+            }
+            finally
+            {
+                Terminar(p);
+            }
         }
 
         [Fact]
