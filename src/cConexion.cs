@@ -41,8 +41,8 @@ namespace DORRETIX
         private string s_estado = DESCONECTADO;
         private bool isComAbierto = false;
 
-        private string dsr_estado = "X", cts_estado = "X", dcd_estado = "X",
-            rts_estado = "-", dtr_estado = "-";
+        private string dsr_estado = ON, cts_estado = ON, dcd_estado = ON,
+            rts_estado = OFF, dtr_estado = OFF;
         private string grd_id = "";
 
         private byte[] m_DataBuffer = new byte[MAX_BUFFER];
@@ -230,17 +230,17 @@ namespace DORRETIX
             {
                 case DORRETIX.CONTROL_FLUJO.ON:
                     VsPort.SetDCD(true);
-                    dcd_estado = "X";
+                    dcd_estado = ON;
                     Mensaje = "DCD: On";
                     break;
                 case DORRETIX.CONTROL_FLUJO.OFF:
                     VsPort.SetDCD(false);
-                    dcd_estado = "-";
+                    dcd_estado = OFF;
                     Mensaje = "DCD: Off";
                     break;
                 case DORRETIX.CONTROL_FLUJO.STATUS:
                     VsPort.SetDCD(false);
-                    dcd_estado = "-";
+                    dcd_estado = OFF;
                     Mensaje = "DCD: Off";
                     break;
             }
@@ -251,17 +251,17 @@ namespace DORRETIX
             {
                 case DORRETIX.CONTROL_FLUJO.ON:
                     VsPort.SetDSR(true);
-                    dsr_estado = "X";
+                    dsr_estado = ON;
                     Mensaje = "DSR: On";
                     break;
                 case DORRETIX.CONTROL_FLUJO.OFF:
                     VsPort.SetDSR(false);
-                    dsr_estado = "-";
+                    dsr_estado = OFF;
                     Mensaje = "DSR: Off";
                     break;
                 case DORRETIX.CONTROL_FLUJO.STATUS:
                     VsPort.SetDSR(false);
-                    dsr_estado = "-";
+                    dsr_estado = OFF;
                     Mensaje = "DSR: Off";
                     break;
             }
@@ -279,13 +279,13 @@ namespace DORRETIX
                 if (s_estado == CONECTADO)
                 {
                     VsPort.SetDCD(true);
-                    dcd_estado = "X";
+                    dcd_estado = ON;
                     Mensaje = "DCD: On";
                 }
                 else
                 {
                     VsPort.SetDCD(false);
-                    dcd_estado = "-";
+                    dcd_estado = OFF;
                     Mensaje = "DCD: Off";
                 }
 
@@ -298,7 +298,7 @@ namespace DORRETIX
                 if (s_estado == CONECTADO)
                 {
                     VsPort.SetDSR(true);
-                    dsr_estado  = "X";
+                    dsr_estado  = ON;
 
 
                     Mensaje = "DSR: On";
@@ -306,7 +306,7 @@ namespace DORRETIX
                 else
                 {
                     VsPort.SetDSR(false);
-                    dsr_estado = "-";
+                    dsr_estado = OFF;
                     Mensaje = "DSR: Off";
                 }
 
@@ -471,7 +471,7 @@ namespace DORRETIX
 
       private void VsPort_OnRTS(object sender, AxVSPortLib._IVSPortAxEvents_OnRTSEvent e)
       {
-          rts_estado = (e.rts == true) ? "X" : "-";
+          rts_estado = (e.rts == true) ? ON : OFF;
 
           string Mensaje = "RTS: " + ((e.rts == true) ? "On" : "Off");
           OnEventLogged(Mensaje);
@@ -484,7 +484,7 @@ namespace DORRETIX
 
         private void VsPort_OnDTR(object sender, AxVSPortLib._IVSPortAxEvents_OnDTREvent e)
         {
-            dtr_estado = (e.dtr == true) ? "X" : "-";
+            dtr_estado = (e.dtr == true) ? ON : OFF;
 
             string Mensaje = "DTR: " + ((e.dtr == true) ? "On" : "Off");
             OnEventLogged(Mensaje);

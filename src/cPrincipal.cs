@@ -439,25 +439,25 @@ namespace DORRETIX
             // result saves and rebuilds it. Unhandled codes do nothing.
             switch (login.result)
             {
-                case -3:
+                case cLogin.RESULT_CONNECTION_ERR:
                     MessageBox.Show("MW Connection Failed", "MW Connection", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     break;
-                case -2:
+                case cLogin.RESULT_PASS_INVAL:
                     MessageBox.Show("Invalid Password", "MW Connection", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     login.save();
                     this.CargarMenuAlIconTray();
                     break;
-                case -1:
+                case cLogin.RESULT_USER_INVAL:
                     MessageBox.Show("Invalid User", "MW Connection", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     login.save();
                     this.CargarMenuAlIconTray();
                     break;
-                case 0:
+                case cLogin.RESULT_OK:
                     MessageBox.Show("MW Connection successful", "MW Connection", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     login.save();
                     this.CargarMenuAlIconTray();
                     break;
-                case -4:
+                case cLogin.RESULT_NO_GRDs:
                     MessageBox.Show("This user has no access to any GRD", "MW Connection", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     login.save();
                     this.CargarMenuAlIconTray();

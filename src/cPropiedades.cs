@@ -31,8 +31,8 @@ namespace DORRETIX
             this.Habilitado = false;
             this.DirHost = "127.0.0.1";
             this.Puerto = 42000;
-            this.DCD = 0;
-            this.DSR = 0;
+            this.DCD = CONTROL_FLUJO.ON;
+            this.DSR = CONTROL_FLUJO.ON;
             this.Recuperar = false;
             this.Datos = true;
             this.StrictBaudRate = true;
