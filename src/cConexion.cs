@@ -560,7 +560,7 @@ namespace DORRETIX
                 }
                 else
                 {   // si la direccion es una ip, tratar la conexion directamente
-                    IPEndPoint direccionDestino = new IPEndPoint(address, (int)o_propiedades.Puerto);
+                    IPEndPoint direccionDestino = new IPEndPoint(address, o_propiedades.Puerto);
                     s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     WaitTCP_Conect(direccionDestino);
                 }
@@ -586,7 +586,7 @@ namespace DORRETIX
             {
                 IPHostEntry DNSResolve;
                 DNSResolve = System.Net.Dns.EndResolve(asyn);
-                IPEndPoint direccionDestino = new IPEndPoint(DNSResolve.AddressList[0], (int)o_propiedades.Puerto);
+                IPEndPoint direccionDestino = new IPEndPoint(DNSResolve.AddressList[0], o_propiedades.Puerto);
                 s = new System.Net.Sockets.Socket(  AddressFamily.InterNetwork,
                                                     SocketType.Stream,
                                                     ProtocolType.Tcp
@@ -650,7 +650,7 @@ namespace DORRETIX
                     // Enviar Login
                     ASCIIEncoding enc = new System.Text.ASCIIEncoding();
                     byte[] msg = enc.GetBytes(login.loginString);
-                    int length = (int)login.loginString.Length;
+                    int length = login.loginString.Length;
                     if (this.callback_SndTCP == null)
                         callback_SndTCP = new AsyncCallback(this.OnTCPDataTransmited);
 

@@ -91,7 +91,7 @@ namespace DORRETIX
             }
               
 
-            IPEndPoint serverAdress = new IPEndPoint(DNSResolve.AddressList[0], (int)_propiedadesMW.Puerto);
+            IPEndPoint serverAdress = new IPEndPoint(DNSResolve.AddressList[0], _propiedadesMW.Puerto);
             TcpClient serverConnect = new TcpClient();
             serverConnect.ReceiveTimeout = MW_TOUT;
             byte[] data = new byte[1024];

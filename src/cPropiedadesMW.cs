@@ -64,10 +64,10 @@ namespace DORRETIX
         /// </summary>
         public cPropiedadesMW(SerializationInfo info, StreamingContext ctxt)
         {
-            s_dirHost = (string) info.GetString("s_dirHost");
-            i_puerto = (ushort) info.GetUInt16("i_puerto");
-            s_usuario = (string) info.GetString("s_usuario");
-            s_contrasena = (string) info.GetString("s_contrasena");
+            s_dirHost = info.GetString("s_dirHost");
+            i_puerto = info.GetUInt16("i_puerto");
+            s_usuario = info.GetString("s_usuario");
+            s_contrasena = info.GetString("s_contrasena");
         }
 
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context)

@@ -59,13 +59,12 @@ namespace DORRETIX
         public void myScrollToCaret() 
         { 
             // step estimates how many lines fit, e.g. height 200 and line height 25 give
-            // 200/(25-5) = 10. The division is on integers, so Math.Round has nothing left to
-            // round.
+            // 200/(25-5) = 10.
             int step = 0;
             if(base.Height > 400)
-                    step = Convert.ToInt32(Math.Round(Convert.ToDouble(base.Height/(base.PreferredHeight-6))));
+                    step = base.Height/(base.PreferredHeight-6);
                 else
-                    step = Convert.ToInt32(Math.Round(Convert.ToDouble(base.Height/(base.PreferredHeight-5))));
+                    step = base.Height/(base.PreferredHeight-5);
             if(this.NumLines >= step)
             {
                 richText_withScrollPos.POINT p = new richText_withScrollPos.POINT(); 
