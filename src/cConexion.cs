@@ -174,8 +174,7 @@ namespace DORRETIX
         {
             get 
             {
-                string aux = o_propiedades.Com;
-                return Convert.ToUInt16( aux.Remove(0, 3), 10); 
+                return Convert.ToUInt16(o_propiedades.Com.Remove(0, 3), 10);
             } 
         }
 
@@ -584,8 +583,7 @@ namespace DORRETIX
         {
             try
             {
-                IPHostEntry DNSResolve;
-                DNSResolve = System.Net.Dns.EndResolve(asyn);
+                IPHostEntry DNSResolve = System.Net.Dns.EndResolve(asyn);
                 IPEndPoint direccionDestino = new IPEndPoint(DNSResolve.AddressList[0], o_propiedades.Puerto);
                 s = new System.Net.Sockets.Socket(  AddressFamily.InterNetwork,
                                                     SocketType.Stream,
@@ -692,7 +690,6 @@ namespace DORRETIX
             {
                 s_estado = REINTENTANDO;
                 string mensaje = "Retrying connection...";
-                mensaje = "Retrying connection...";
 
                 OnEventLogged(mensaje);
 

@@ -94,7 +94,6 @@ namespace DORRETIX
             IPEndPoint serverAdress = new IPEndPoint(DNSResolve.AddressList[0], _propiedadesMW.Puerto);
             TcpClient serverConnect = new TcpClient();
             serverConnect.ReceiveTimeout = MW_TOUT;
-            byte[] data = new byte[1024];
 
             try
             {

@@ -355,8 +355,7 @@ namespace DORRETIX
                 this.formConfigurar.OnComChanging += new Conf_EventHandler(this.formConfigurar_OnComChanging);
                 this.formConfigurar.OnMWChanging += new Conf_EventHandler(this.formConfigurar_OnMWChanging);
                 this.formConfigurar.OnPropChanging += new Conf_EventHandler(this.formConfigurar_OnPropChanging);
-                string[] comsActivos;
-                comsActivos =  this.COMsActivos();
+                string[] comsActivos = this.COMsActivos();
                 this.formConfigurar.SetListaComs(comsActivos);
                 this.formConfigurar.SetPropiedadesMW(this.propiedadesMW);
                 this.formConfigurar.Show();
@@ -385,10 +384,9 @@ namespace DORRETIX
                 string[] comsActivos = this.COMsActivos();
                 foreach (string s in comsActivos)
                 {
-                    string aux = s;
                     // Recovers the slot from the name by dropping the three-letter prefix, e.g.
                     // "COM12" gives 12 - 1 = 11.
-                    int comIndex = Convert.ToUInt16(aux.Remove(0,3), 10) - 1;
+                    int comIndex = Convert.ToUInt16(s.Remove(0,3), 10) - 1;
                     // Turns on state events only for open ports, and only while the state form is
                     // showing; formEstado_OnClosing turns them off again.
                     v_conexion[comIndex].ActivarEventosEstados(true);
@@ -426,8 +424,6 @@ namespace DORRETIX
             // Index is the item's position in the unit submenu, which matches the order used when
             // building it.
             login.selectedIndex = selectedItem.Index;
-
-            login = null;
 
             this.CargarMenuAlIconTray();
         }
@@ -592,8 +588,7 @@ namespace DORRETIX
             string[] comsActivos = this.COMsActivos();
             foreach (string s in comsActivos)
             {
-                string aux = s;
-                int comIndex = Convert.ToUInt16(aux.Remove(0, 3), 10) - 1;
+                int comIndex = Convert.ToUInt16(s.Remove(0, 3), 10) - 1;
                 v_conexion[comIndex].ActivarEventosEstados(false);
             }
             this.formEstado = null;
