@@ -597,9 +597,9 @@ namespace DORRETIX
             }
             catch (SocketException ec)
             {
-                string s = "Error: " + ec.Message;
+                string m = "Error: " + ec.Message;
 
-                OnEventLogged(s);
+                OnEventLogged(m);
                 fallaEnTCP(false,MS_REINTENTO);
 
             }
@@ -623,8 +623,8 @@ namespace DORRETIX
             {
                 s_estado = DESCONECTADO;
                 CambiarControlFlujo();
-                string s = "ERROR: " + er.Message;
-                OnEventLogged(s);
+                string m = "ERROR: " + er.Message;
+                OnEventLogged(m);
             }
         }
 
@@ -784,8 +784,8 @@ namespace DORRETIX
 
             catch (SocketException er)
             {
-                string s = "ERROR: " + er.Message;
-                OnEventLogged(s);
+                string m = "ERROR: " + er.Message;
+                OnEventLogged(m);
                 fallaEnTCP(false,MS_REINTENTO);
                 if (s_estado == DESCONECTADO)
                     isComAbierto = false;
@@ -810,8 +810,8 @@ namespace DORRETIX
             {
                 if ((this.s_estado == CONECTADO) && (this.b_backUp.IsEmpty == false))
                 {
-                    byte[] m_DataBuffer = this.b_backUp.Buffer;
-                    this.s.BeginSend(m_DataBuffer, 0, m_DataBuffer.Length, SocketFlags.None, callback_SndTCP, this.s);
+                    byte[] datosGuardados = this.b_backUp.Buffer;
+                    this.s.BeginSend(datosGuardados, 0, datosGuardados.Length, SocketFlags.None, callback_SndTCP, this.s);
                 }
 
 

@@ -84,11 +84,11 @@ namespace DORRETIX
 
         public static void RevisarLongitud()
         {
-            System.IO.FileInfo fileSize = new System.IO.FileInfo(Path + "\\" + Name);
+            System.IO.FileInfo archivo = new System.IO.FileInfo(Path + "\\" + Name);
 
             try
             {
-                if (fileSize.Length > FileSize)
+                if (archivo.Length > FileSize)
                 {
                     // if length bigger than filesize rename loggers
                     int max = NFile - 2;
@@ -105,7 +105,7 @@ namespace DORRETIX
                     }
 
                     // rename file
-                    fileSize.MoveTo(Path + "\\" + Name + "_0");
+                    archivo.MoveTo(Path + "\\" + Name + "_0");
 
                 }
             }
